@@ -75,11 +75,10 @@ namespace Stubs
                 try
                 {
                     string path = Uri.UnescapeDataString(context.Request.RawUrl.Split('?')[0]);
-                    if (context.Request.HttpMethod != "POST")
-                        context.Response.StatusCode = 405;
-                    else if (path == "/o/oauth2/token")
+                    bool post = context.Request.HttpMethod == "POST";
+                    if (post && path == "/o/oauth2/token")
                         Token(context);
-                    else if (path.StartsWith(uploadPath))
+                    else if (post && path.StartsWith(uploadPath))
                         Upload(context, path.Substring(uploadPath.Length));
                     else
                         context.Response.StatusCode = 404;
