@@ -140,35 +140,50 @@ namespace edcPlugins
                     postRequest.ContentType = "application/x-www-form-urlencoded";
                     postRequest.ContentLength = data.Length;
                    
-                    using (Stream stream = postRequest.GetRequestStream())
+                    try
                     {
-                        stream.Write(data, 0, data.Length);
-                        // The request body has to be fully written and the stream closed before
-                        // GetResponse, otherwise the token request is never sent complete.
-                        stream.Close(); // Commited the bytes to the actual request stream
-
-                        WebResponse webResponse = postRequest.GetResponse();
-                        using (Stream inResponseStream = webResponse.GetResponseStream())
+                        using (Stream stream = postRequest.GetRequestStream())
                         {
-                            System.Runtime.Serialization.Json.DataContractJsonSerializer serializer = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(GoogleAuthData));
-                            try
-                            {
-                                m_googleAuthData = serializer.ReadObject(inResponseStream) as GoogleAuthData;
-                                // Makes a missing refresh_token throw here, so the catch reports
-                                // it at sign-in instead of failing later at refresh time.
-                                m_googleAuthData.refresh_token.ToString();
+                            stream.Write(data, 0, data.Length);
+                            // The request body has to be fully written and the stream closed before
+                            // GetResponse, otherwise the token request is never sent complete.
+                            stream.Close(); // Commited the bytes to the actual request stream
 
-                            }
-                            catch (Exception ex)
+                            WebResponse webResponse = postRequest.GetResponse();
+                            using (Stream inResponseStream = webResponse.GetResponseStream())
                             {
-                                m_errorHandler.ReportError(this, ex);
+                                System.Runtime.Serialization.Json.DataContractJsonSerializer serializer = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(GoogleAuthData));
+                                try
+                                {
+                                    m_googleAuthData = serializer.ReadObject(inResponseStream) as GoogleAuthData;
+                                    // Makes a missing refresh_token throw here, so the catch reports
+                                    // it at sign-in instead of failing later at refresh time.
+                                    m_googleAuthData.refresh_token.ToString();
+
+                                }
+                                catch (Exception ex)
+                                {
+                                    m_googleAuthData = null;
+                                    m_errorHandler.ReportError(this, ex);
+                                }
                             }
                         }
                     }
-                    // The state becomes LOGGED_ID even when the token read above failed and was
-                    // only reported.
-                    m_loggingState = LoginStatus.LOGGED_ID;
-                    navigateTopSignedInURL();
+                    catch (Exception ex)
+                    {
+                        m_errorHandler.ReportError(this, ex);
+                    }
+                    // A failed token request or read is reported above and leaves no partial auth
+                    // data, so the state becomes LOGGED_ID only when tokens are held.
+                    if (m_googleAuthData != null)
+                    {
+                        m_loggingState = LoginStatus.LOGGED_ID;
+                        navigateTopSignedInURL();
+                    }
+                    else
+                    {
+                        NavigateToBlank();
+                    }
                 }
                 else
                 {

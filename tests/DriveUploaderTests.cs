@@ -86,6 +86,17 @@ public class DriveUploaderTests : IDisposable
     }
 
     [Fact]
+    public void FailedTokenRequestIsReportedNotThrown()
+    {
+        snsGoogleDriveUploader uploader = Start();
+        m_google.Dispose();
+        uploader.ProcessAutorizedURL(CodeUrl);
+
+        Assert.IsType<System.Net.WebException>(Assert.Single(m_errors.Reports));
+        Assert.Equal(0, m_host.Count("OnChange " + TokenProperty));
+    }
+
+    [Fact]
     public void BatchGoesToTheOpenedFolder()
     {
         snsGoogleDriveUploader uploader = Start();
