@@ -353,7 +353,7 @@ namespace edcPlugins
         /// <summary>
         /// Moves to the next file index. It returns true whenever a next file exists and the batch
         /// is not cancelled, even if UploadImage refuses that file. In that case no completion
-        /// event follows, so the batch may simply stop there.
+        /// event follows, so the batch is stopped here without success.
         /// </summary>
         protected virtual bool continueUpload()
         {
@@ -370,6 +370,10 @@ namespace edcPlugins
                      }
 
 
+                }
+                else
+                {
+                    CancelUpload(false);
                 }
                 return true;
             }

@@ -97,6 +97,17 @@ public class DriveUploaderTests : IDisposable
     }
 
     [Fact]
+    public void BatchStopsAtAFileThatCannotBeRead()
+    {
+        snsGoogleDriveUploader uploader = Start();
+        uploader.ProcessAutorizedURL(CodeUrl);
+        File.Delete(m_files[1]);
+        Upload(uploader);
+
+        Assert.Equal(0, m_host.Count("OnChange base.scale 100"));
+    }
+
+    [Fact]
     public void BatchGoesToTheOpenedFolder()
     {
         snsGoogleDriveUploader uploader = Start();
