@@ -43,6 +43,7 @@ namespace edcPlugins
         public const string googleDriveWarning = "drive.google.com/drive/?rfd=1#home";
 
         protected const string googleFolderUrl = "ddrp=1#folders/";
+        protected const string googleRefreshTokenProperty = "boot.save.sns.googledocs.refresh_token";
         
         protected string m_sCurrAlbum;
         protected string m_sToken;
@@ -76,7 +77,7 @@ namespace edcPlugins
             // Plugin setup runs on a thread-pool thread so the caller is not blocked. The result
             // is never awaited, so errors thrown in InitPlugin are not seen here.
             InitDelegate del = new InitDelegate(InitPlugin);
-            IAsyncResult async = del.BeginInvoke(send, null, null);
+            del.BeginInvoke(send, null, null);
         }
 
         public virtual void RenewAccessToken()
@@ -236,11 +237,8 @@ namespace edcPlugins
         protected bool TryLoadGoogleTokenFromProperties()
         {
             object refreshToken = 0;
-            uint res;
-            IntPtr ptr = new IntPtr();
-            string googleRefreshTokenProperty = "boot.save.sns.googledocs.refresh_token";
             if (m_googleAuthData == null &&
-                (res = m_send.Read(googleRefreshTokenProperty, ref refreshToken, ptr)) == (uint)snsErrorOperation.EDC_SNS_ERROR_SUCCESS)
+                m_send.Read(googleRefreshTokenProperty, ref refreshToken, IntPtr.Zero) == (uint)snsErrorOperation.EDC_SNS_ERROR_SUCCESS)
             {
                 m_googleAuthData = new GoogleAuthData();
                 m_googleAuthData.refresh_token = refreshToken.ToString();
@@ -338,8 +336,7 @@ namespace edcPlugins
             // Overall progress is the finished-file share plus the current file's share. For
             // example, with 4 files, 1 done and 50% of the second, 50/4 + 100/4 = 37.
             float factor = m_sFiles.Length;
-            uint i = (uint)(e.ProgressPercentage / factor + (float)(m_percent * 100) / factor);
-            object scale = i;
+            object scale = (uint)(e.ProgressPercentage / factor + m_percent * 100 / factor);
             if (m_send != null)
                 m_send.OnChange(CEDCSender.GUID_EDCPBase, "base.scale", ref scale);
         }

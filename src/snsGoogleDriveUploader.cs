@@ -11,7 +11,6 @@ namespace edcPlugins
     /// </summary>
     public class snsGoogleDriveUploader : snsBaseGoogleUploader
     {
-        private const string googleRefreshTokenProperty = "boot.save.sns.googledocs.refresh_token";
         private const string googleDriveUploadUrl = "https://docs.google.com/feeds/default/private/full";
 
         public override void RenewAccessToken()
