@@ -95,7 +95,7 @@ namespace edcPlugins
                 NavigateTo(requestUrl);
                 return;
             }
-            navigateTopSignedInURL();
+            navigateToSignedInURL();
         }
 
         public void InitPlugin(CEDCSender send)
@@ -179,7 +179,7 @@ namespace edcPlugins
                     if (m_googleAuthData != null)
                     {
                         m_loggingState = LoginStatus.LOGGED_ID;
-                        navigateTopSignedInURL();
+                        navigateToSignedInURL();
                     }
                     else
                     {
@@ -342,7 +342,7 @@ namespace edcPlugins
         }
         #endregion
 
-        protected virtual void navigateTopSignedInURL()
+        protected virtual void navigateToSignedInURL()
         {
             //At least the Drive plugin needs a specific process here
         }

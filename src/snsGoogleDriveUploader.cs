@@ -26,7 +26,7 @@ namespace edcPlugins
             base.ProcessAutorizedURL(sUrl);
         }
 
-        protected override void navigateTopSignedInURL()
+        protected override void navigateToSignedInURL()
         {
             NavigateTo(googleDriveLoginSuccess);
             if (m_googleAuthData != null)
